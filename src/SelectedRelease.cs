@@ -1,0 +1,11 @@
+namespace Brarevex.Launcher;
+
+/// <summary>
+/// Record equality compares Envelope by array reference, not contents; IsFresh defaults true.
+/// </summary>
+public sealed record SelectedRelease(
+    ClientManifest Client,
+    Release Release,
+    byte[] Envelope,
+    bool IsFresh = true
+);
