@@ -48,7 +48,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
                 if (manifest.Platform == "linux-x64") {
                     await SafeFiles.ExtractTarGzip(archive, stage, cancellation);
                 } else {
-                    await SafeFiles.ExtractZip(archive, stage, strict: false, cancellation);
+                    await SafeFiles.ExtractZip(archive, stage, nativeOnly: false, cancellation);
                 }
                 string[] found = Directory.GetFiles(stage,
                     manifest.Platform == "linux-x64" ? "java" : "javaw.exe",
@@ -270,3 +270,5 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
         SafeFiles.WriteNewOrReplace(statePath, JsonSerializer.Serialize(desired));
     }
 }
+
+public sealed record Installation(string Root, string Game, string Java, string Natives, string Cache);

@@ -4,8 +4,8 @@ namespace Brarevex.Launcher;
 /// Record equality compares Envelope by array reference, not contents; IsFresh defaults true.
 /// </summary>
 public sealed record SelectedRelease(
-    ClientManifest Client,
     Release Release,
     byte[] Envelope,
-    bool IsFresh = true
+    bool IsFresh = true,
+    string? Notice = null
 );
