@@ -13,7 +13,8 @@ public static class GameProcess
 
     /// <summary>
     /// The game started from a client folder is recorded in its game.pid as the process id and
-    /// start time, so a record whose process is gone, or whose id was reused, does not block.
+    /// start time, so a record whose process is gone, or whose id was reused, does not block. The
+    /// start time read by another process differs by milliseconds, hence the one-second margin.
     /// </summary>
     public static void EnsureNotRunning(string root)
     {
@@ -23,7 +24,7 @@ public static class GameProcess
         try
         {
             using var process = Process.GetProcessById(int.Parse(parts[0]));
-            if (!process.HasExited && process.StartTime.Ticks.ToString() == parts[1])
+            if (!process.HasExited && Math.Abs(process.StartTime.Ticks - long.Parse(parts[1])) < TimeSpan.TicksPerSecond)
                 throw new IOException("Игра уже запущена из этой папки клиента. Закройте её и повторите запуск.");
         }
         catch (ArgumentException) { }
