@@ -8,6 +8,12 @@ public static class Program
     {
         using var cancel = new CancellationTokenSource();
         Console.CancelKeyPress += (_, press) => { press.Cancel = true; cancel.Cancel(); };
+        using var http = new HttpClient();
+        return await Run(http, cancel.Token);
+    }
+
+    public static async Task<int> Run(HttpClient http, CancellationToken cancellation)
+    {
         var progress = new ConsoleProgress();
         try
         {
@@ -27,15 +33,14 @@ public static class Program
                 catch (InvalidDataException error) { Console.WriteLine(error.Message); }
             }
 
-            using var http = new HttpClient();
             var downloads = new Downloads(http);
-            var selected = await Releases.Select(downloads, root, progress, cancel.Token, TimeSpan.FromSeconds(10));
+            var selected = await Releases.Select(downloads, root, progress, cancellation, TimeSpan.FromSeconds(10));
             if (selected.Notice is not null) Console.WriteLine(selected.Notice);
             var release = selected.Release;
             if (Releases.HasLauncherUpdate(selected))
             {
                 progress.Report("Загрузка лаунчера " + release.Launcher.Version + "…");
-                var launcher = await downloads.Fetch(release.Launcher.File, root, cancel.Token);
+                var launcher = await downloads.Fetch(release.Launcher.File, root, cancellation);
                 if (OperatingSystem.IsLinux()) File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
                 Process.Start(launcher)?.Dispose();
                 progress.Report("Запущен новый лаунчер.");
@@ -44,7 +49,7 @@ public static class Program
             if (Version.Parse(Releases.CurrentVersion) < Version.Parse(release.MinimumLauncherVersion))
                 throw new InvalidDataException($"Лаунчер {Releases.CurrentVersion} устарел: нужна версия {release.MinimumLauncherVersion} или новее.");
 
-            var installation = await new Installer(downloads, progress).Prepare(release.Client, root, cancel.Token);
+            var installation = await new Installer(downloads, progress).Prepare(release.Client, root, cancellation);
             using var game = GameProcess.Start(release.Client, installation, settings);
             progress.Report("Игра запущена.");
             return 0;
