@@ -7,7 +7,8 @@ public static class Program
     public static async Task<int> Main()
     {
         using var cancel = new CancellationTokenSource();
-        Console.CancelKeyPress += (_, press) => { press.Cancel = true; cancel.Cancel(); };
+        // The first Ctrl+C cancels the running step; a second one, e.g. at a prompt, ends the process.
+        Console.CancelKeyPress += (_, press) => { press.Cancel = !cancel.IsCancellationRequested; cancel.Cancel(); };
         using var http = new HttpClient();
         return await Run(http, cancel.Token);
     }
