@@ -72,14 +72,4 @@ public sealed class InstallerTests
         Assert.Throws<InvalidDataException>(() => Installer.ReadAssets(JsonDocument.Parse($$"""{ "objects": { "a": { "hash": "{{hash}}", "size": 5 }, "b": { "hash": "{{hash}}", "size": 6 } } }""").RootElement));
         Assert.Throws<InvalidDataException>(() => Installer.ReadAssets(JsonDocument.Parse("""{ "virtual": true, "objects": {} }""").RootElement));
     }
-
-    [Fact]
-    public void GameRecord_OfAnEndedOrAnotherProcess_DoesNotBlock()
-    {
-        var root = StubHost.NewFolder();
-        File.WriteAllText(Path.Combine(root, "game.pid"), "2147483646 0");
-        GameProcess.EnsureNotRunning(root);
-        File.WriteAllText(Path.Combine(root, "game.pid"), $"{Environment.ProcessId} 0");
-        GameProcess.EnsureNotRunning(root);
-    }
 }

@@ -45,6 +45,16 @@ public sealed class ProgramTests
     }
 
     [Fact]
+    public void GameRecord_OfAnEndedOrAnotherProcess_DoesNotBlock()
+    {
+        var root = StubHost.NewFolder();
+        File.WriteAllText(Path.Combine(root, "game.pid"), "2147483646 0");
+        GameProcess.EnsureNotRunning(root);
+        File.WriteAllText(Path.Combine(root, "game.pid"), $"{Environment.ProcessId} 0");
+        GameProcess.EnsureNotRunning(root);
+    }
+
+    [Fact]
     public async Task DamagedSettings_AreReportedAndLeftAsTheyAre()
     {
         var data = StubHost.NewFolder();
