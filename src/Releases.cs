@@ -84,7 +84,7 @@ public static class Releases
             state.LastKnown = bytes; state.Save(root);
             return new(r, bytes, true, null);
         }
-        catch (Exception error) when (state.LastKnown is not null && (error is HttpRequestException or OperationCanceledException or TimeoutException || (error is IOException && !(error.InnerException?.Message.Contains("слишком большой", StringComparison.OrdinalIgnoreCase) ?? false))))
+        catch (Exception error) when (state.LastKnown is not null && (error is HttpRequestException or TimeoutException || (error is OperationCanceledException && !cancellation.IsCancellationRequested) || (error is IOException && !(error.InnerException?.Message.Contains("слишком большой", StringComparison.OrdinalIgnoreCase) ?? false))))
         {
             try
             {

@@ -34,7 +34,7 @@ public sealed class ReleaseTests
     }
 
     [Fact]
-    public async Task UnreachableHostOrTimeout_UsesTheLastVerifiedRelease_ButAnOversizedAnswerDoesNot()
+    public async Task UnreachableHostOrTimeout_UsesTheLastVerifiedRelease_ButAnOversizedAnswerOrTheCallersCancelDoesNot()
     {
         var root = StubHost.NewFolder();
         var fresh = await Select(new StubHost().Release(StubHost.Sign(1, launcher: "1.1.0")), root);
@@ -45,6 +45,7 @@ public sealed class ReleaseTests
         Assert.Contains("последним проверенным", offline.Notice);
         Assert.False(Releases.HasLauncherUpdate(offline));
         Assert.False((await Select(new StubHost().Release(StubHost.Sign(1)), root, TimeSpan.Zero)).IsFresh);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Releases.Select(new Downloads(new HttpClient(new StubHost().Release(StubHost.Sign(1)))), root, null, new CancellationToken(true), TimeSpan.FromSeconds(10)));
 
         var oversized = new StubHost().Release(new byte[70000]);
         var error = await Assert.ThrowsAsync<IOException>(() => Select(oversized, root));
