@@ -4,8 +4,8 @@ namespace Brarevex.Launcher.Tests;
 
 public sealed class ReleaseTests
 {
-    private static Task<SelectedRelease> Select(StubHost host, string root, TimeSpan? timeout = null) =>
-        Releases.Select(new Downloads(new HttpClient(host)), root, null, CancellationToken.None, timeout);
+    private static Task<SelectedRelease> Select(StubHost host, string root, TimeSpan? timeout = null, CancellationToken cancellation = default) =>
+        Releases.Select(new Downloads(new HttpClient(host)), root, null, cancellation, timeout);
 
     [Fact]
     public async Task FreshSignedRelease_IsStored()
@@ -45,7 +45,7 @@ public sealed class ReleaseTests
         Assert.Contains("последним проверенным", offline.Notice);
         Assert.False(Releases.HasLauncherUpdate(offline));
         Assert.False((await Select(new StubHost().Release(StubHost.Sign(1)), root, TimeSpan.Zero)).IsFresh);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Releases.Select(new Downloads(new HttpClient(new StubHost().Release(StubHost.Sign(1)))), root, null, new CancellationToken(true), TimeSpan.FromSeconds(10)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Select(new StubHost().Release(StubHost.Sign(1)), root, TimeSpan.FromSeconds(10), new CancellationToken(true)));
 
         var oversized = new StubHost().Release(new byte[70000]);
         var error = await Assert.ThrowsAsync<IOException>(() => Select(oversized, root));
