@@ -38,17 +38,17 @@ public static class Releases
         // Keys under 2048 bits are refused even when the signature matches.
         if (rsa.KeySize < 2048 || !rsa.VerifyData(payload, Convert.FromBase64String(envelope.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
             throw new CryptographicException("Подпись обновления недействительна. Запуск отменён.");
-        var r = JsonSerializer.Deserialize<Release>(payload, ClientManifest.Json) ?? throw new InvalidDataException("Пустое содержимое релиза.");
+        var release = JsonSerializer.Deserialize<Release>(payload, ClientManifest.Json) ?? throw new InvalidDataException("Пустое содержимое релиза.");
         // Sequence must be at least 1 so a stored release always outranks the "no previous" state
         // in rollback checks.
-        if (r.Sequence < 1 || !Version.TryParse(r.MinimumLauncherVersion, out _) || !Version.TryParse(r.Launcher.Version, out _))
+        if (release.Sequence < 1 || !Version.TryParse(release.MinimumLauncherVersion, out _) || !Version.TryParse(release.Launcher.Version, out _))
             throw new InvalidDataException("Некорректная версия релиза.");
-        r.Client.Validate(); r.Launcher.File.Validate();
+        release.Client.Validate(); release.Launcher.File.Validate();
         // Pins the launcher package to this platform's file name and update host, so a validly
         // signed release for another platform cannot be installed here.
-        if (r.Client.Platform != Platform || r.Launcher.File.Algorithm != "sha256" || r.Launcher.File.Path != (Platform == "linux-x64" ? "updates/SectolCraft" : "updates/SectolCraft.exe") || new Uri(r.Launcher.File.Url).Host != "updates.launcher.example")
+        if (release.Client.Platform != Platform || release.Launcher.File.Algorithm != "sha256" || release.Launcher.File.Path != (Platform == "linux-x64" ? "updates/SectolCraft" : "updates/SectolCraft.exe") || new Uri(release.Launcher.File.Url).Host != "updates.launcher.example")
             throw new InvalidDataException("Некорректный пакет лаунчера.");
-        return r;
+        return release;
     }
 
     public static void PreventRollback(Release candidate, byte[] candidateEnvelope, Release? previous, byte[]? previousEnvelope)
@@ -73,16 +73,16 @@ public static class Releases
         try
         {
             var bytes = await downloads.Bytes(new Uri(Endpoint), 65536, checkCancellation);
-            var r = Verify(bytes, PublicKey());
+            var release = Verify(bytes, PublicKey());
             // The stored envelope is re-verified so rollback is judged against a signed sequence,
             // not a value that could have been edited on disk.
             Release? previous = state.LastKnown is null || state.LastKnown.Length == 0 ? null : Verify(state.LastKnown, PublicKey());
-            PreventRollback(r, bytes, previous, state.LastKnown);
+            PreventRollback(release, bytes, previous, state.LastKnown);
             // Pending records the sequence and hash of the stored bytes; the offline fallback
             // requires both to match, so a replaced LastKnown file is not used.
-            state.Pending = new(r.Sequence, Sha256.Hex(bytes));
+            state.Pending = new(release.Sequence, Sha256.Hex(bytes));
             state.LastKnown = bytes; state.Save(root);
-            return new(r, bytes, true, null);
+            return new(release, bytes, true, null);
         }
         catch (Exception error) when (state.LastKnown is not null && (error is HttpRequestException or TimeoutException || (error is OperationCanceledException && !cancellation.IsCancellationRequested) || (error is IOException && !(error.InnerException?.Message.Contains("слишком большой", StringComparison.OrdinalIgnoreCase) ?? false))))
         {
