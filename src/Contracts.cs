@@ -29,7 +29,7 @@ public sealed record ClientManifest(
     string LoggingArgument,
     string LoggingPath)
 {
-    public static readonly System.Text.Json.JsonSerializerOptions Json = new(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true };
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     /// <summary>
     /// Applies when the JSON omits the platform.
     /// </summary>
