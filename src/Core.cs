@@ -33,7 +33,7 @@ public sealed record LauncherSettings(string Nickname = "", int MemoryMiB = 4096
         }
     }
     public void Save(string root) => SafeFiles.WriteNewOrReplace(SafeFiles.Within(root, "settings.json"), JsonSerializer.Serialize(this, ClientManifest.Json));
-    public LauncherSettings EnsureEula(string root, Func<bool> confirm)
+    public LauncherSettings? EnsureEula(string root, Func<bool> confirm)
     {
         if (AcceptedEula) return this;
         // Returns null when the user declines, and nothing is saved.
