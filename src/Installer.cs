@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace Brarevex.Launcher;
 
 public sealed class Installer(Downloads downloads, IProgress<string>? progress = null) {
-    private readonly Downloads _download = downloads;
+    private readonly Downloads _downloads = downloads;
     private readonly IProgress<string>? _progress = progress;
 
     public async Task<Installation> Prepare(
@@ -28,7 +28,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
         GameProcess.EnsureNotRunning(root);
 
         _progress?.Report("Проверка и загрузка Java…");
-        string archive = await _download.Fetch(manifest.Java, cache, cancellation);
+        string archive = await _downloads.Fetch(manifest.Java, cache, cancellation);
         string runtime = SafeFiles.Within(root, "runtime/" + manifest.Java.Hash);
         string marker = SafeFiles.Within(runtime, "installed.json");
         string java;
@@ -84,7 +84,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
             MaxDegreeOfParallelism = 6,
             CancellationToken = cancellation
         }, async (item, token) => {
-            await _download.Fetch(item, cache, token);
+            await _downloads.Fetch(item, cache, token);
             // Interlocked keeps the shared counter exact across the six parallel downloads.
             _progress?.Report($"Minecraft / Fabric: {Interlocked.Increment(ref done)} из {files.Length}");
         });
@@ -103,7 +103,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
             MaxDegreeOfParallelism = 8,
             CancellationToken = cancellation
         }, async (item, token) => {
-            await _download.Fetch(item, cache, token);
+            await _downloads.Fetch(item, cache, token);
             int count = Interlocked.Increment(ref done);
             // Reports come every 25 objects and once at the end; with 1,030 assets the last report
             // is 1,030, not 1,025.
@@ -125,7 +125,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
         _progress?.Report("Проверка набора модов…");
         foreach (Artifact mod in manifest.Mods) {
             await TryEmbeddedMod(mod, cache, cancellation);
-            await _download.Fetch(mod, cache, cancellation);
+            await _downloads.Fetch(mod, cache, cancellation);
         }
         await InstallMods(manifest.Mods, root, game, cache, cancellation);
         return new Installation(root, game, java, natives, cache);
