@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -143,7 +144,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
             long size = item.Value.GetProperty("size").GetInt64();
             // Each object needs a 40-character lowercase hex hash and a size from 1 to 500,000,000
             // bytes; a hash such as "ab12…" is stored under assets/objects/ab/ab12….
-            if (!System.Text.RegularExpressions.Regex.IsMatch(hash, "^[0-9a-f]{40}$") || size <= 0 || size > 500_000_000) {
+            if (!Regex.IsMatch(hash, "^[0-9a-f]{40}$") || size <= 0 || size > 500_000_000) {
                 throw new InvalidDataException("Некорректный объект ресурсов.");
             }
             string rel = hash[..2] + "/" + hash;
