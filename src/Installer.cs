@@ -96,8 +96,7 @@ public sealed class Installer(Downloads downloads, IProgress<string>? progress =
         if (new FileInfo(indexPath).Length > 10_000_000) {
             throw new InvalidDataException("Слишком большой индекс ресурсов.");
         }
-        string indexText = await File.ReadAllTextAsync(indexPath, cancellation);
-        using var index = JsonDocument.Parse(indexText);
+        using var index = JsonDocument.Parse(await File.ReadAllTextAsync(indexPath, cancellation));
         var assets = ReadAssets(index.RootElement);
         done = 0;
         await Parallel.ForEachAsync(assets, new ParallelOptions {
